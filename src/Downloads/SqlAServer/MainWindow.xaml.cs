@@ -1,7 +1,6 @@
 using Microsoft.Win32;
 using MongoDB.Bson;
 using MongoDB.Driver;
-using MongoDB.Driver.Builders;
 using sqCore;
 using MongoDB.Bson.Serialization;
 using System;
@@ -42,6 +41,8 @@ namespace SqlAServer
 			MinimizeToTray.Enable(this);
 			this.Closed += MainWindow_Closed;
 			sqLogger.DebugMode = Properties.Settings.Default.DebugMode;
+			sqLogger.LogDB = SqlADB;
+			sqLogger.ShowMessage = (Message) => this.Dispatcher.Invoke(() => MessageBox.Show(this, Message));
 			sqTask.FilesDirectory = Environment.ExpandEnvironmentVariables(Properties.Settings.Default.RepositoryPath);
 		}
 
@@ -221,7 +222,7 @@ namespace SqlAServer
 			try
 			{
 				var FirstTaskJob = new sqMongoQueryJob<sqTask>(SqlADB, "TaskList", new QueryDocument { { "IsOk", true } });
-				FirstTaskJob.executeJob(queryLimit: 1, sortingParams: new string[] { "NextRunTime" }, sort: sqHelpper.SortType.Dicending);
+				FirstTaskJob.executeJob(queryLimit: 1, sortingParams: new string[] { "NextRunTime" }, sort: sqHelpper.SortType.Ascending);
 				DateTime t = FirstTaskJob.QueryResult.Params[0].getNextRunTime();
 				int diffInMIllisecond = (int)((t.ToUniversalTime()).Subtract(DateTime.Now.ToUniversalTime())).TotalMilliseconds;
 				sqLogger.writeLog(string.Concat(DateTime.Now.ToUniversalTime().ToString(), "||", t.ToUniversalTime().ToString(), "||", (DateTime.Now.ToUniversalTime() - t.ToUniversalTime()).TotalMilliseconds.ToString()));
@@ -540,6 +541,8 @@ namespace SqlAServer
 					return;
 				}
 				TableDialog LogsWin = new TableDialog();
+				LogsWin.Table.AutoGenerateColumns = false;
+				InitializeLogsTableDialog(LogsWin);
 				var view = CollectionViewSource.GetDefaultView(logs);
 				LogsWin.Table.ItemsSource = view;
 				ChangeWorkingBar(false);
