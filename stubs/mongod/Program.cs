@@ -152,13 +152,15 @@ BsonDocument Run(BsonDocument Command, int ConnectionId)
 					int Deleted = 0;
 					foreach (BsonDocument Delete in Command["deletes"].AsBsonArray)
 					{
-						int Index = Documents.FindIndex(x => Matches(x, Delete["q"]));
-						if (Delete.GetValue("limit", 0).ToInt32() == 0) Deleted += Documents.RemoveAll(x => Matches(x, Delete["q"]));
-						else if (Index >= 0)
+						if (Delete.GetValue("limit", 0).ToInt32() == 0)
 						{
-							Documents.RemoveAt(Index);
-							Deleted++;
+							Deleted += Documents.RemoveAll(x => Matches(x, Delete["q"]));
+							continue;
 						}
+						int Index = Documents.FindIndex(x => Matches(x, Delete["q"]));
+						if (Index < 0) continue;
+						Documents.RemoveAt(Index);
+						Deleted++;
 					}
 					return new BsonDocument { { "n", Deleted }, { "ok", 1.0 } };
 				default:
