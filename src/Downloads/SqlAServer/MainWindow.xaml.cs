@@ -113,9 +113,9 @@ namespace SqlAServer
 		private void SqlAsStop()
 		{
 			sqLogger.writeLog("SqlAServer shoutdown started.");
-			if (!SqlADBProcess.HasExited) SqlADBProcess.Kill();
+			if (SqlADBProcess != null && !SqlADBProcess.HasExited) SqlADBProcess.Kill();
 			if (SqlAThread.IsAlive) SqlAThread.Abort();
-			if (SqlADBConnection.Server.State == MongoServerState.Connected) SqlADBConnection.Server.Disconnect();
+			if (SqlADBConnection != null && SqlADBConnection.Server.State == MongoServerState.Connected) SqlADBConnection.Server.Disconnect();
 			StateLable.Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString("Red"));
 			DBTable.ItemsSource = null;
 			TaskListTable.Items.Clear();
@@ -206,7 +206,14 @@ namespace SqlAServer
 				DateTime Now = DateTime.Now;
 				sqLogger.writeLog("SqlAServer Starting Tasks round.", null, Now.ToString());
 				var FinishArray = TaskList.Where(x => ((x.NextRunTime.ToUniversalTime() <= Now.ToUniversalTime()) && x.IsActive)).Select((x) => { return Task.Factory.StartNew(() => x.runTask(false)).ContinueWith(t => ChangeTask(x, x), TaskContinuationOptions.NotOnFaulted); }).ToArray();
-				Task.WaitAll(FinishArray);
+				try
+				{
+					Task.WaitAll(FinishArray);
+				}
+				catch (AggregateException e)
+				{
+					sqLogger.writeLog("A task failed in the round.", null, null, new List<string> { e.ToString() }, 0, true, false);
+				}
 				sqLogger.writeLog("All tasks finish.");
 				System.Threading.Thread.Sleep(GetNextTaskTime());
 				sqLogger.writeLog("SqlAServer try to refresh the TaskList.");
@@ -242,6 +249,7 @@ namespace SqlAServer
 		{
 			try
 			{
+				if (TaskListTable.CurrentItem == null) return;
 				var row = TaskListTable.ItemContainerGenerator.ContainerFromItem(TaskListTable.CurrentItem) as DataGridRow;
 				ChangeSelectionRow(row);
 				SelectionObject = (sqTask)((DataGrid)sender).CurrentItem;
@@ -266,6 +274,7 @@ namespace SqlAServer
 		{
 			try
 			{
+				if (DBTable.CurrentItem == null) return;
 				var row = DBTable.ItemContainerGenerator.ContainerFromItem(DBTable.CurrentItem) as DataGridRow;
 				ChangeSelectionRow(row);
 				SelectionObject = (sqDB)((DataGrid)sender).CurrentItem;
@@ -513,7 +522,16 @@ namespace SqlAServer
 		{
 			Dialog window = (Dialog)Window.GetWindow((Button)sender);
 			string text = new TextRange(window.DTextBox.Document.ContentStart, window.DTextBox.Document.ContentEnd).Text.ToString();
-			sqTask NewTask = BsonSerializer.Deserialize<sqTask>(text);
+			sqTask NewTask;
+			try
+			{
+				NewTask = BsonSerializer.Deserialize<sqTask>(text);
+			}
+			catch (Exception ex)
+			{
+				sqLogger.writeLog("The task text is not valid, Check it and try again.", null, null, new List<string> { ex.ToString(), text }, 0, true, false, true);
+				return;
+			}
 			ChangeTask(NewTask, NewTask);
 			window.Close();
 		}
