@@ -48,7 +48,7 @@ namespace SqlAServer
 
 		private void MainWindow_Closed(object sender, EventArgs e)
 		{
-			if (isSqlAOn) SqlAsStop();
+			if (isSqlAOn || (SqlAThread != null && SqlAThread.IsAlive)) SqlAsStop();
 		}
 
 		private void InitializeParams()
