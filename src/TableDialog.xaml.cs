@@ -25,8 +25,4 @@ namespace SqlAServer
         {
         }
     }
-
-    public partial class App : Application
-    {
-    }
 }

@@ -1,0 +1,7 @@
+using System.Windows;
+namespace SqlAServer
+{
+    public partial class App : Application
+    {
+    }
+}
