@@ -322,7 +322,7 @@ namespace SqlAServer
 			ChangeWorkingBar(true);
 			if (!NewDB.checkConnection())
 			{
-				sqLogger.writeLog("The system failed to connect to the DB, Check the DB params and try again.", null, null, new List<string> { NewDB.getDBParams().ToJson().ToString() }, 0, true, false, true);
+				sqLogger.writeLog("The system failed to connect to the DB, Check the DB params and try again.", null, null, new List<string> { NewDB.getDBParams().ToJson() }, 0, true, false, true);
 				ChangeWorkingBar(false);
 				return;
 			}
@@ -393,7 +393,7 @@ namespace SqlAServer
 		{
 			if (!DB.checkConnection())
 			{
-				sqLogger.writeLog("The system failed to connect to the DB, Check the DB params and try again.", null, null, new List<string> { DB.getDBParams().ToJson().ToString() }, 0, true, false, true);
+				sqLogger.writeLog("The system failed to connect to the DB, Check the DB params and try again.", null, null, new List<string> { DB.getDBParams().ToJson() }, 0, true, false, true);
 				ChangeWorkingBar(false);
 				return;
 			}
@@ -449,7 +449,7 @@ namespace SqlAServer
 		{
 			if (SelectionObject.GetType() == typeof(sqTask) && isSqlAOn)
 			{
-				Task ChanginDBTataks = Task.Factory.StartNew(() => RunTaskNow((sqTask)SelectionObject));
+				Task.Factory.StartNew(() => RunTaskNow((sqTask)SelectionObject));
 			}
 		}
 
@@ -521,7 +521,7 @@ namespace SqlAServer
 		private void DialogWindowSavePBClicked(object sender, RoutedEventArgs e)
 		{
 			Dialog window = (Dialog)Window.GetWindow((Button)sender);
-			string text = new TextRange(window.DTextBox.Document.ContentStart, window.DTextBox.Document.ContentEnd).Text.ToString();
+			string text = new TextRange(window.DTextBox.Document.ContentStart, window.DTextBox.Document.ContentEnd).Text;
 			sqTask NewTask;
 			try
 			{
@@ -613,12 +613,12 @@ namespace SqlAServer
 					DataGridRow row = new DataGridRow();
 					if (SelectionObject.GetType() == typeof(sqTask))
 					{
-						SelectedIndex = TaskListTable.Items.IndexOf((sqTask)SelectionObject);
+						SelectedIndex = TaskListTable.Items.IndexOf(SelectionObject);
 						row = TaskListTable.ItemContainerGenerator.ContainerFromIndex(SelectedIndex) as DataGridRow;
 					}
 					else if (SelectionObject.GetType() == typeof(sqDB))
 					{
-						SelectedIndex = DBTable.Items.IndexOf((sqDB)SelectionObject);
+						SelectedIndex = DBTable.Items.IndexOf(SelectionObject);
 						row = DBTable.ItemContainerGenerator.ContainerFromIndex(SelectedIndex) as DataGridRow;
 					}
 					row.Background = Brushes.LightGoldenrodYellow;
